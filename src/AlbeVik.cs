@@ -152,22 +152,22 @@ namespace EvdeRa
 
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] parametros;
-
-            // Any non-DBNull Data is cast straight to object[]; a scalar here throws
-            // InvalidCastException, which the try block does not cover.
-            if (!(Data is DBNull))
-            {
-                parametros = (object[])Data;
-            }
-            else
-            {
-                parametros = new object[1];
-                parametros[0] = "";
-            }
+            object[] parametros = null;
 
             try
             {
+                // Any non-DBNull Data is cast straight to object[]; a scalar fails the cast and is
+                // reported as a COMException.
+                if (!(Data is DBNull))
+                {
+                    parametros = (object[])Data;
+                }
+                else
+                {
+                    parametros = new object[1];
+                    parametros[0] = "";
+                }
+
                 return com.AS_DataRequest(ProviderName, parametros);
             }
             catch (FaultException ex)
@@ -343,21 +343,19 @@ namespace EvdeRa
         /// <param name="pDataOUT">Arreglo de Salida</param>
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] dataIN;
-            if (pDataIN is DBNull)
-            {
-                dataIN = new object[1];
-                dataIN[0] = "";
-            }
-            else
-            {
-                dataIN = (object[])pDataIN;
-            }
-
-            // The DBNull case is mapped before this try, so a failed cast of any other non-array
-            // value escapes unwrapped.
             try
             {
+                object[] dataIN;
+                if (pDataIN is DBNull)
+                {
+                    dataIN = new object[1];
+                    dataIN[0] = "";
+                }
+                else
+                {
+                    dataIN = (object[])pDataIN;
+                }
+
                 object[] dataOUT;
                 int ret = com.Generic(dataIN, out dataOUT);
                 pDataOUT = dataOUT;

@@ -116,6 +116,17 @@ namespace EvdeRa.Tests
         }
 
         [Fact]
+        public void AScalarWhereAnArrayIsDueIsAComException()
+        {
+            Login();
+            object dataOut;
+            COMException data = Assert.Throws<COMException>(() => albeVik.AS_DataRequest("t", 5));
+            COMException generic = Assert.Throws<COMException>(() => albeVik.Generic(5, out dataOut));
+            Assert.StartsWith("System.InvalidCastException", data.Message);
+            Assert.StartsWith("System.InvalidCastException", generic.Message);
+        }
+
+        [Fact]
         public void AsExecuteRunsTheCommand()
         {
             Login();

@@ -36,7 +36,7 @@ namespace AlbeVikServer
         /// <summary>
         /// The program code last given to ActualizarSalidas.
         /// </summary>
-        public string Program { get; private set; }
+        public string ProgramCode { get; private set; }
 
         /// <summary>
         /// The company last given to AsignaEmpresa.
@@ -147,7 +147,7 @@ namespace AlbeVikServer
 
         public void ActualizarSalidas(string pStCodProg)
         {
-            Program = pStCodProg;
+            ProgramCode = pStCodProg;
             Console.WriteLine("session {0}: exits of program {1} updated", Number, pStCodProg);
         }
 

@@ -40,8 +40,8 @@ namespace EvdeRa
         #region Implementacion de Midas
 
         /// <summary>
-        /// On a communication error or timeout the channel is rebuilt, the session logged in again,
-        /// and the call retried once; a failure in the retry leaves the method uncaught.
+        /// On a communication error the channel is rebuilt, the session logged in again, and the
+        /// call retried once; a failure in the retry leaves the method uncaught.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -73,15 +73,11 @@ namespace EvdeRa
                 }
                 return result2;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex3)
             {
-                InicializaServer();
-                object result3 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result3 == null)
-                {
-                    return DBNull.Value;
-                }
-                return result3;
+                // The server may have applied the delta before the reply timed out, so it is not
+                // sent again.
+                throw new COMException(ex3.GetType().FullName + Message);
             }
             catch (Exception ex4)
             {
@@ -531,8 +527,8 @@ namespace EvdeRa
         }
 
         /// <summary>
-        /// Like the data methods, retries once after reconnecting; the input is cast again inside
-        /// each handler because the try-block variable is out of scope there.
+        /// Like the data methods, retries once after reconnecting on a communication error; the input
+        /// is cast again inside that handler because the try-block variable is out of scope there.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -557,14 +553,11 @@ namespace EvdeRa
                 pDataOUT = dataOUT;
                 return ret2;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex3)
             {
-                InicializaServer();
-                object[] dataIN = (object[])pDataIN;
-                object[] dataOUT;
-                int ret3 = com.EjecutarSQL(dataIN, out dataOUT, out pStError);
-                pDataOUT = dataOUT;
-                return ret3;
+                // The SQL may have run on the server before the reply timed out, so it is not run
+                // again.
+                throw new COMException(ex3.GetType().FullName + "  " + Message);
             }
             catch (Exception ex4)
             {
@@ -607,6 +600,10 @@ namespace EvdeRa
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAlbeVikWCF>(g_valueA, g_valueB).Channel;
         }
 

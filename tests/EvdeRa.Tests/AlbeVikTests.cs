@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using AlbeVikServer;
 using Xunit;
 
@@ -220,6 +222,26 @@ namespace EvdeRa.Tests
             Restart();
             COMException ex = Assert.Throws<COMException>(() => albeVik.AS_GetProviderNames());
             Assert.Equal("A user and a password are required", ex.Message);
+        }
+
+        [Fact]
+        public void AnUpdateOrSqlWhoseReplyTimesOutIsNotSentAgain()
+        {
+            Login();
+            Sql("CREATE TABLE big AS WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c LIMIT 4000) SELECT x FROM c");
+            Sql("CREATE TABLE t (id INTEGER)");
+            Sql("CREATE TRIGGER slow AFTER INSERT ON t BEGIN SELECT count(*) FROM big a, big b WHERE a.x + b.x < 0; END");
+            FieldInfo com = typeof(AlbeVik).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            ((IContextChannel)com.GetValue(albeVik)).OperationTimeout = TimeSpan.FromMilliseconds(100);
+            int errors;
+            Assert.Throws<COMException>(() => albeVik.AS_ApplyUpdates("t", new object[] { new object[] { 1 } }, 0, out errors, ref ownerData));
+            Assert.Equal(new object[] { new object[] { 1L } }, Sql("SELECT id FROM t"));
+
+            ((IContextChannel)com.GetValue(albeVik)).OperationTimeout = TimeSpan.FromMilliseconds(100);
+            object dataOut;
+            string error;
+            Assert.Throws<COMException>(() => albeVik.EjecutarSQL(new object[] { "INSERT INTO t VALUES (2)" }, out dataOut, out error));
+            Assert.Equal(new object[] { new object[] { 1L }, new object[] { 2L } }, Sql("SELECT id FROM t ORDER BY id"));
         }
 
         [Fact]

@@ -77,7 +77,7 @@ namespace EvdeRa
             {
                 // The server may have applied the delta before the reply timed out, so it is not
                 // sent again.
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -177,7 +177,7 @@ namespace EvdeRa
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -202,7 +202,7 @@ namespace EvdeRa
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -227,7 +227,7 @@ namespace EvdeRa
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -252,7 +252,7 @@ namespace EvdeRa
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -280,7 +280,7 @@ namespace EvdeRa
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -363,11 +363,11 @@ namespace EvdeRa
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + Message);
+                throw new COMException(ex2.GetType().FullName + MensajeInactividad);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -390,11 +390,11 @@ namespace EvdeRa
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -418,11 +418,11 @@ namespace EvdeRa
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -455,11 +455,11 @@ namespace EvdeRa
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -485,11 +485,11 @@ namespace EvdeRa
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -514,11 +514,11 @@ namespace EvdeRa
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -557,7 +557,7 @@ namespace EvdeRa
             {
                 // The SQL may have run on the server before the reply timed out, so it is not run
                 // again.
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex4)
             {
@@ -570,7 +570,7 @@ namespace EvdeRa
         /// Inactivity text put into the COMException for several communication and timeout failures
         /// in place of the exception's own message.
         /// </summary>
-        string Message = @"El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        string MensajeInactividad = @"El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         /// <summary>
         /// Initializes a new instance of the <see cref="AlbeVik"/> class.
         /// </summary>

@@ -33,8 +33,8 @@ namespace EvdeRa
         /// Connection arguments from the last Set_Appserver, reused by InicializaServer to rebuild
         /// the channel.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         #endregion
 
         #region Implementacion de Midas
@@ -582,7 +582,7 @@ namespace EvdeRa
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // If ProgramLogin has never been called, g_data_in is null and the login call sends a
             // null input array.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -594,17 +594,17 @@ namespace EvdeRa
         /// <summary>
         /// Inicializa la conexcion.
         /// </summary>
-        /// <param name="valueA">The value A.</param>
-        /// <param name="valueB">The value B.</param>
+        /// <param name="valueA">The application server's host.</param>
+        /// <param name="valueB">The application server's port.</param>
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = valueA;
+            g_port = valueB;
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAlbeVikWCF>(g_valueA, g_valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAlbeVikWCF>(g_host, g_port).Channel;
         }
 
         void OnChannelFaulted(object sender, EventArgs e)

@@ -10,14 +10,14 @@ namespace KactusDiscovery
     public class ServiceWrapper<T>
     {
         /// <summary>
-        /// Creates the channel to net.tcp://valueA:valueB/T.
+        /// Creates the channel to net.tcp://host:port/T.
         /// </summary>
-        /// <param name="valueA">The application server's host.</param>
-        /// <param name="valueB">The application server's port.</param>
-        public ServiceWrapper(string valueA, string valueB)
+        /// <param name="host">The application server's host.</param>
+        /// <param name="port">The application server's port.</param>
+        public ServiceWrapper(string host, string port)
         {
             EndpointAddress address = new EndpointAddress(
-                string.Format("net.tcp://{0}:{1}/{2}", valueA, valueB, typeof(T).Name));
+                string.Format("net.tcp://{0}:{1}/{2}", host, port, typeof(T).Name));
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), address);
             Channel = factory.CreateChannel();
         }

@@ -475,9 +475,7 @@ namespace EvdeRa
         {
             try
             {
-                object[] pDataIN2 = (object[])pDataIN;
-                int ret = com.GenerarRMT(pDataIN2);
-                return ret;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -505,8 +503,7 @@ namespace EvdeRa
         {
             try
             {
-                object[] pDataIN2 = (object[])pDataIN;
-                com.AsignaEmpresa(pDataIN2);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
